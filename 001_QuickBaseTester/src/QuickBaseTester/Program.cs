@@ -1,0 +1,7 @@
+public static class Program
+{
+    public static bool g_bTrace;
+    public static void Main()
+    {
+    }
+}
