@@ -65,7 +65,7 @@ namespace TestBaseVCI_CSharp
 			m_Report?.WriteLine(szLine);
 		}
 
-		public void Get_c_szOSName(out string szOSName) { szOSName = RuntimeInformation.OSDescription; }
+		public void Get_c_szOSName(out string szOSName) { szOSName = Get_c_szOSName(); }
 		public string Get_c_szOSName() { return RuntimeInformation.OSDescription; }
 		public IntPtr Get_c_pMemDC() { return m_pMemDC; }
 		public IntPtr Get_c_pBitmap() { return m_pBitmap; }

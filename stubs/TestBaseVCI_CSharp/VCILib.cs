@@ -35,6 +35,8 @@ namespace TestBaseVCI_CSharp
 			public ulong ulChannels;
 			public Stopwatch watch = Stopwatch.StartNew();
 			public Queue<RxService> services = new Queue<RxService>();
+
+			public bool Owns(int nChl) { return nChl >= 1 && nChl <= CHANNEL_COUNT && (ulChannels & (1UL << (nChl - 1))) != 0; }
 		}
 
 		private static readonly object s_lock = new object();
@@ -68,7 +70,7 @@ namespace TestBaseVCI_CSharp
 		{
 			channel = null;
 			if (!s_ports.TryGetValue(port, out Port owner)) return VCI_ERR_NO_PORT;
-			if (nChl < 1 || nChl > CHANNEL_COUNT || (owner.ulChannels & (1UL << (nChl - 1))) == 0) return VCI_ERR_NOT_OWNED;
+			if (!owner.Owns(nChl)) return VCI_ERR_NOT_OWNED;
 			channel = s_channels[nChl - 1];
 			return 0;
 		}
@@ -144,7 +146,7 @@ namespace TestBaseVCI_CSharp
 			for (int i = 0; i < CHANNEL_COUNT; i++) {
 				Channel receiver = s_channels[i];
 				if (receiver == sender || !receiver.bActive || !receiver.bTrace || (receiver.ucBusType == BUS_LIN) != (sender.ucBusType == BUS_LIN)) continue;
-				foreach (Port owner in s_ports.Values.Where(p => (p.ulChannels & (1UL << i)) != 0)) {
+				foreach (Port owner in s_ports.Values.Where(p => p.Owns(i + 1))) {
 					uint unTimestamp = (uint)(owner.watch.Elapsed.Ticks / TimeSpan.TicksPerMicrosecond);
 					service.canTrace.unTimestamp = unTimestamp;
 					service.linTrace.unTimestamp = unTimestamp;
@@ -162,7 +164,7 @@ namespace TestBaseVCI_CSharp
 				service.canTrace.ucTag = 0x01;
 				service.canTrace.unCanId = canMsg.unCanId;
 				service.canTrace.ucDLC = canMsg.ucDLC;
-				Array.Copy(canMsg.ucData, service.canTrace.ucData, Math.Min(canMsg.ucData.Length, 64));
+				Array.Copy(canMsg.ucData, service.canTrace.ucData, Math.Min(canMsg.ucData.Length, service.canTrace.ucData.Length));
 				PutOnBus(sender, service);
 				return 0;
 			}
@@ -192,7 +194,7 @@ namespace TestBaseVCI_CSharp
 					RxService service = NewService(HardwareServiceType.VCI_RECEIVE_LIN_DATA);
 					service.linTrace.unId = node.unCanId;
 					service.linTrace.ucDLC = response.ucDLC;
-					Array.Copy(response.data, service.linTrace.ucData, Math.Min(response.data.Length, 8));
+					Array.Copy(response.data, service.linTrace.ucData, Math.Min(response.data.Length, service.linTrace.ucData.Length));
 					PutOnBus(sender, service);
 				}
 				return 0;
@@ -213,10 +215,10 @@ namespace TestBaseVCI_CSharp
 		public static uint H3GetRxService(UIntPtr port, IntPtr pServices, ref uint num)
 		{
 			lock (s_lock) {
-				uint unCount = 0;
 				if (!s_ports.TryGetValue(port, out Port owner)) { num = 0; return VCI_ERR_NO_PORT; }
 				if (owner.services.Count == 0) { num = 0; return VCI_ERR_RX_EMPTY; }
 				int sz = Marshal.SizeOf(typeof(RxService));
+				uint unCount = 0;
 				for (; unCount < num && owner.services.Count > 0; unCount++)
 					Marshal.StructureToPtr(owner.services.Dequeue(), pServices + (int)unCount * sz, false);
 				num = unCount;
