@@ -15,7 +15,7 @@ public static class Program
 		H3DriverConfig config = new H3DriverConfig();
 		VCILib.H3GetDriverConfig(ref config, null);
 		for (int i = 0; i < config.nChannelCount; i++) {
-			System.Console.WriteLine("{0} {1}", config.h3Channels[i].szHwName, (uint)config.h3Channels[i].ucChannelIndex);
+			System.Console.WriteLine("{0} {1}", config.h3Channels[i].szHwName, config.h3Channels[i].ucChannelIndex);
 		}
 		UIntPtr Port = UIntPtr.Zero;
 		System.Console.Write("输入报文发送通道号: ");
@@ -143,7 +143,7 @@ public static class Program
 				num = 100;
 
 				ret = VCILib.H3GetRxService(port, unmanagedServices, ref num);
-				if (ret == (uint)0x1003)
+				if (ret == 0x1003)
 				{
 					Thread.Sleep(1);
 					continue;
@@ -207,7 +207,7 @@ public static class Program
 		timeBeginPeriod(1);
 		Stopwatch stopwatch = Stopwatch.StartNew();
 		long nowTicks;
-		long beforeTicksMs = (long)(Stopwatch.Frequency / 1000000); // 每微秒对应的ticks数
+		long beforeTicksMs = Stopwatch.Frequency / 1000000; // 每微秒对应的ticks数
 		long delayMs;
 		long beforeDelayMs = 0;
 		UInt64 i = 0;
@@ -221,7 +221,7 @@ public static class Program
 				{
 					beforeDelayMs = delayMs;
 					//发送我们的消息
-					canMsg.ucData[0] = (byte)(i & (ulong)0xff);
+					canMsg.ucData[0] = (byte)(i & 0xff);
 					//【更好的测试方法是充分利用报文电平，增加各比特位的跳变，如扫描场的0，11111，直到数据场的1，00000】或采用随机数，但可能导致终端降低速率
 					Random random = new Random();
 					for (int j = 1; j < 8; j++)
@@ -301,7 +301,7 @@ public static class Program
 		timeBeginPeriod(1);
 		Stopwatch stopwatch = Stopwatch.StartNew();
 		long nowTicks;
-		long beforeTicksMs = (long)(Stopwatch.Frequency / 1000000); // 每微秒对应的ticks数
+		long beforeTicksMs = Stopwatch.Frequency / 1000000; // 每微秒对应的ticks数
 		long delayMs;
 		long beforeDelayMs = 0;
 		
