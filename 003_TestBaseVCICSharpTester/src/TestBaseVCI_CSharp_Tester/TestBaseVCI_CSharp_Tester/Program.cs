@@ -207,19 +207,19 @@ public static class Program
 		timeBeginPeriod(1);
 		Stopwatch stopwatch = Stopwatch.StartNew();
 		long nowTicks;
-		long beforeTicksMs = Stopwatch.Frequency / 1000000; // 每微秒对应的ticks数
-		long delayMs;
-		long beforeDelayMs = 0;
+		long ticksPerUs = Stopwatch.Frequency / 1000000; // 每微秒对应的ticks数
+		long delayUs;
+		long beforeDelayUs = 0;
 		UInt64 i = 0;
 		while (i++ < sum)
 		{
 			while (true)//从新一轮开始执行代码
 			{
 				nowTicks = stopwatch.ElapsedTicks;
-				delayMs = nowTicks / beforeTicksMs;
-				if (delayMs - beforeDelayMs > dt)
+				delayUs = nowTicks / ticksPerUs;
+				if (delayUs - beforeDelayUs > dt)
 				{
-					beforeDelayMs = delayMs;
+					beforeDelayUs = delayUs;
 					//发送我们的消息
 					canMsg.ucData[0] = (byte)(i & 0xff);
 					//【更好的测试方法是充分利用报文电平，增加各比特位的跳变，如扫描场的0，11111，直到数据场的1，00000】或采用随机数，但可能导致终端降低速率
@@ -301,9 +301,9 @@ public static class Program
 		timeBeginPeriod(1);
 		Stopwatch stopwatch = Stopwatch.StartNew();
 		long nowTicks;
-		long beforeTicksMs = Stopwatch.Frequency / 1000000; // 每微秒对应的ticks数
-		long delayMs;
-		long beforeDelayMs = 0;
+		long ticksPerUs = Stopwatch.Frequency / 1000000; // 每微秒对应的ticks数
+		long delayUs;
+		long beforeDelayUs = 0;
 		
 		// 创建调度表（只设置一个节点）
 		Lin_Node[] linNodes = new Lin_Node[1];
@@ -323,11 +323,11 @@ public static class Program
 				while (true)
 				{
 					nowTicks = stopwatch.ElapsedTicks;
-					delayMs = nowTicks / beforeTicksMs;
+					delayUs = nowTicks / ticksPerUs;
 					
-					if (delayMs - beforeDelayMs > dt)
+					if (delayUs - beforeDelayUs > dt)
 					{
-						beforeDelayMs = delayMs;
+						beforeDelayUs = delayUs;
 						
 						// 设置单个节点的调度表
 						// LIN标准中建议不要在总线上并发多个调度表，因为数据场报文的传输可能会存在冲突
